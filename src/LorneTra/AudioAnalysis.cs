@@ -41,7 +41,7 @@ public sealed class AudioAnalysis : IDisposable
             }
             catch (Exception error)
             {
-                DiagnosticLog.Write("audio.output-control", error: error);
+                DiagnosticLog.Write("audio.output-control", exception: error);
             }
         }
         player.SetAudioCallbacks(
@@ -95,7 +95,7 @@ public sealed class AudioAnalysis : IDisposable
                 {
                     // LibVLC can call this callback after Space 2 has disposed the analyzer during a rapid player switch.
                     // Dropping that already-dead sample avoids a global unhandled exception at process exit.
-                    DiagnosticLog.Write("audio.output", error: error);
+                    DiagnosticLog.Write("audio.output", exception: error);
                 }
             },
             (_, _) => SafeOutput(() => output.Pause()),

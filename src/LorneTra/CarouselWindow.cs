@@ -11,6 +11,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using Point = System.Windows.Point;
+using MediaPlayer = LibVLCSharp.Shared.MediaPlayer;
 
 namespace LorneTra;
 
@@ -180,7 +181,7 @@ public sealed class CarouselWindow : Window
             catch (OperationCanceledException) { break; }
             catch (Exception error)
             {
-                DiagnosticLog.Write("carousel.item-failed", error: error);
+                DiagnosticLog.Write("carousel.item-failed", exception: error);
                 if (card.slot == 0) caption.Text = item.Title + " • unable to preview";
             }
         }
@@ -250,7 +251,7 @@ public sealed class CarouselWindow : Window
             {
                 StopFocus();
                 caption.Text = entries[index].Title + " • unable to play video";
-                DiagnosticLog.Write("carousel.video-failed", error: error);
+                DiagnosticLog.Write("carousel.video-failed", exception: error);
             }
         }
         if (animation is { Animated: true } && now >= nextFrame)

@@ -40,7 +40,7 @@ public sealed class DockBridge : IDisposable
                     await pipe.FlushAsync(stop.Token);
                 }
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException or JsonException)
+            catch (Exception ex) when (ex is IOException or InvalidDataException or OperationCanceledException or ObjectDisposedException or JsonException)
             {
                 // Disconnection is reported only for failures while running, never after Dispose
                 // cancels the loop.

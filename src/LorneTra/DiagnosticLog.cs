@@ -15,4 +15,26 @@ public static class DiagnosticLog
     /// log gets a stable ID without storing the path.
     /// </summary>
     public static string MediaId(string source) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..16];
+
+    /// <summary>
+    /// Appends one JSON line to the day's log file. Media is named only by its MediaId and kind.
+    /// Callers are catch blocks and the unhandled-error hooks, so a failed write is swallowed.
+    /// </summary>
+    public static void Write(string name, MediaEntry? media = null, Exception? exception = null, string? detail = null)
+    {
+        string line = JsonSerializer.Serialize(new
+        {
+            Time = DateTime.UtcNow, Name = name, Media = media is null ? null : MediaId(media.Source), Kind = media?.Kind,
+            Error = exception?.GetType().FullName, exception?.Message, Detail = detail
+        });
+        lock (Gate)
+        {
+            try
+            {
+                Directory.CreateDirectory(Folder);
+                File.AppendAllText(Path.Combine(Folder, DateTime.UtcNow.ToString("yyyy-MM-dd") + ".log"), line + Environment.NewLine);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
 }

@@ -17,6 +17,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
@@ -77,7 +78,7 @@ public partial class MainWindow : Window
                     state.Feeds = Subscriptions.Upsert(state.Feeds, new(title, source, "community IPTV", DateTimeOffset.UtcNow)); ScheduleSave();
                     help.Text = $"Added {state.Library.Count - before} entries without removing existing media. Browse Live TV and search by country or name. These additional links are not playback-verified.";
                 }
-                catch (Exception ex) when (ex is OperationCanceledException or IOException or HttpRequestException or ArgumentException) { help.Text = "The directory could not be loaded. Your library is unchanged."; }
+                catch (Exception ex) when (ex is OperationCanceledException or IOException or InvalidDataException or HttpRequestException or ArgumentException) { help.Text = "The directory could not be loaded. Your library is unchanged."; }
                 finally { button.IsEnabled = true; }
             };
         }
@@ -209,6 +210,36 @@ public partial class MainWindow : Window
             () => Dispatcher.BeginInvoke(() => { if (!closing) { tucked = false; Show(); Activate(); } }));
         // Preview capture starts only in dock mode; the ordinary window never uses it.
         previewTimer.Start();
+    }
+
+    private void CapturePreview()
+    {
+        if (!tucked || current == null) return;
+        try
+        {
+            if (current.Kind is "Music" or "Radio" or "Podcast") previewBytes = Png(Analyzer.RenderPreview());
+            else if (current.Kind == "Photo")
+            {
+                if (Photo.Source is not BitmapSource photo) return;
+                double scale = Math.Min(1, Math.Min(320.0 / photo.PixelWidth, 180.0 / photo.PixelHeight));
+                previewBytes = Png(new TransformedBitmap(photo, new ScaleTransform(scale, scale)));
+            }
+            else if (player.TakeSnapshot(0, previewFile, 320, 180)) previewBytes = File.ReadAllBytes(previewFile);
+            else Failed("snapshot", null);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or NotSupportedException or ArgumentException)
+        { Failed(ex.GetType().Name + ": " + ex.Message, ex); }
+        static byte[] Png(BitmapSource image)
+        {
+            var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(image));
+            using var stream = new MemoryStream(); encoder.Save(stream); return stream.ToArray();
+        }
+        // The last preview stays; each distinct failure is logged once.
+        void Failed(string failure, Exception? ex)
+        {
+            if (failure == previewFailure) return;
+            previewFailure = failure; DiagnosticLog.Write("preview.failed", current, ex);
+        }
     }
 
     private void TuckDrawer()
@@ -567,7 +598,7 @@ public partial class MainWindow : Window
         // lets work from active playback go first.
         try { await Task.Delay(400, token); await BackgroundWork.YieldToPlayback(token); if (new FileInfo(file).Length <= 16777216) await ImageDecoder.Load(file, token); }
         catch (OperationCanceledException) { }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { DiagnosticLog.Write("image.prefetch-skipped", exception: ex); }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException) { DiagnosticLog.Write("image.prefetch-skipped", exception: ex); }
     }
     private void AccelerationChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -577,7 +608,7 @@ public partial class MainWindow : Window
     }
     private void RestoreStarterStations(object sender, RoutedEventArgs e)
     {
-        int added = StarterCatalog.Add(state, explicitRequest: true) + CommunityCatalog.Add(state, explicitRequest: true);
+        int added = StarterCatalog.Add(state, restore: true) + CommunityCatalog.Add(state, restore: true);
         Refresh(); ScheduleSave(); ShowPage("All");
         Say($"Added {added} missing stations. Includes community-sourced streams; availability and regional restrictions can change.");
     }
@@ -690,7 +721,7 @@ public partial class MainWindow : Window
                 state.Feeds = Subscriptions.Upsert(state.Feeds, feed with { LastRefreshed = DateTimeOffset.UtcNow });
                 list.ItemsSource = state.Feeds.ToList(); ScheduleSave(); help.Text = "Refreshed successfully. Existing library entries were preserved.";
             }
-            catch (Exception ex) when (ex is OperationCanceledException or IOException or HttpRequestException or System.Xml.XmlException or ArgumentException or UnauthorizedAccessException) { help.Text = "Could not refresh. Your saved library has not been removed."; }
+            catch (Exception ex) when (ex is OperationCanceledException or IOException or InvalidDataException or HttpRequestException or System.Xml.XmlException or ArgumentException or UnauthorizedAccessException) { help.Text = "Could not refresh. Your saved library has not been removed."; }
             finally { refresh.IsEnabled = true; remove.IsEnabled = true; }
         };
         dialog.Content = panel; dialog.ShowDialog();
@@ -730,7 +761,7 @@ public partial class MainWindow : Window
         state = store.Load();
         guide = state.Guide;
         ((StackPanel)NowTitle.Parent).Children.Insert(1, decoderStatus);
-        int starterCount = StarterCatalog.Add(state, explicitRequest: false) + CommunityCatalog.Add(state, explicitRequest: false);
+        int starterCount = StarterCatalog.Add(state, restore: false) + CommunityCatalog.Add(state, restore: false);
         gpuGuard = new(stateDirectory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTra"));
         // The command-line safe mode flag or an unclean previous GPU session forces software
         // decoding for this run only; the saved preference is left unchanged.
@@ -958,7 +989,7 @@ public partial class MainWindow : Window
             Say($"Imported {entries.Count:N0} items. Double-click to play.");
         }
         catch (OperationCanceledException) { if (!closing) Say("Import timed out or was cancelled."); }
-        catch (Exception ex) when (ex is IOException or HttpRequestException or System.Xml.XmlException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or System.Xml.XmlException or ArgumentException or UnauthorizedAccessException)
         { Say("Import failed. Check the source, access permissions and file format. Maximum import size is 16 MB."); }
     }
     private async void ImportPlaylist(object sender, RoutedEventArgs e) => await Import("playlist");
@@ -987,7 +1018,7 @@ public partial class MainWindow : Window
             if (dialog.ShowDialog() == true) ShowPage("Radio");
         }
         catch (OperationCanceledException) { if (!closing) Say("Radio search timed out. Try again later."); }
-        catch (Exception ex) when (ex is HttpRequestException or SocketException or JsonException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or SocketException or JsonException or IOException or InvalidDataException)
         { Say("Radio directory is unavailable. You can still add a station's stream URL manually."); }
     }
 
@@ -1098,6 +1129,52 @@ public partial class MainWindow : Window
         // Play starts at the first newly added entry, only if at least one was queued.
         if (first < queue.Count) { queueIndex = first; await Play(queue[first]); }
         Refresh(); ScheduleSave();
+    }
+
+    private async Task Play(MediaEntry item)
+    {
+        Remember();
+        current = item; NowTitle.Text = item.Title; int generation = ++playGeneration;
+        BackgroundWork.PrioritizePlayback(); DiagnosticLog.Write("media.start", item); ShowPage("Player");
+        // Remember's rule: only local items keep a position; Tick seeks once the media is seekable.
+        pendingResume = state.Resume && !Imports.IsWeb(item.Source) && state.Positions.TryGetValue(item.Source, out long saved) ? saved : 0;
+        if (item.Kind == "Photo")
+        {
+            player.Stop(); photoTimer.Stop();
+            PhotoScroll.Visibility = Visibility.Visible; Video.Visibility = Visibility.Collapsed;
+            PlayerHint.Text = "Photo · Previous and Next, Rotate, Zoom in, Fit and the slideshow apply.";
+            imageOpen?.Cancel(); var open = imageOpen = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            try
+            {
+                var sequence = await ImageDecoder.Load(item.Source, open.Token);
+                // A newer Play or a closing window makes this result stale.
+                if (generation != playGeneration || closing) return;
+                photoSequence = sequence; photoFrame = 0; Photo.Source = sequence.Frames[0].Image;
+                photoZoom = 1; photoAngle = 0; TransformPhoto();
+                if (sequence.Animated) { photoTimer.Interval = sequence.Frames[0].Delay; photoTimer.Start(); }
+                PlayButton.Content = photoTimer.IsEnabled || slideTimer.IsEnabled ? "Pause" : "Play";
+                PrefetchNextPhoto();
+            }
+            catch (OperationCanceledException) { }
+            catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException or InvalidOperationException)
+            {
+                DiagnosticLog.Write("image.open-failed", item, ex);
+                if (generation == playGeneration && !closing) Say("Could not open this picture. It may be damaged, too large or in an unsupported format.");
+            }
+            return;
+        }
+        photoTimer.Stop(); PhotoScroll.Visibility = Visibility.Collapsed; Video.Visibility = Visibility.Visible;
+        Analyzer.Visibility = item.Kind is "Music" or "Radio" or "Podcast" ? Visibility.Visible : Visibility.Collapsed;
+        bool web = Imports.IsWeb(item.Source);
+        PlayerHint.Text = web
+            ? "Stream · Play / Pause, Stop, Sound, Full screen and Mini player apply; the timeline works where the stream allows seeking."
+            : "File · the timeline, Speed, audio and subtitle tracks, Add subtitles, Sound, Full screen and Mini player apply.";
+        // The media is made on the LibVLC that owns the current player.
+        var engine = fallbackVlc ?? vlc;
+        using var media = web ? new Media(engine, new Uri(item.Source)) : new Media(engine, item.Source, FromType.FromPath);
+        // The marker tells the next start that GPU playback was under way if the process dies.
+        if (gpuPreferred && item.Kind is not ("Photo" or "Music" or "Radio" or "Podcast")) gpuGuard.Mark();
+        if (!player.Play(media)) { gpuGuard.Clear(); Say("Could not play this item. Check the file, stream address, connection, or required codec."); }
     }
 
     private void Remember()
