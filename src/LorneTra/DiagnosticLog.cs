@@ -22,9 +22,10 @@ public static class DiagnosticLog
     /// </summary>
     public static void Write(string name, MediaEntry? media = null, Exception? exception = null, string? detail = null)
     {
+        DateTime now = DateTime.UtcNow;
         string line = JsonSerializer.Serialize(new
         {
-            Time = DateTime.UtcNow, Name = name, Media = media is null ? null : MediaId(media.Source), Kind = media?.Kind,
+            Time = now, Name = name, Media = media is null ? null : MediaId(media.Source), Kind = media?.Kind,
             Error = exception?.GetType().FullName, exception?.Message, Detail = detail
         });
         lock (Gate)
@@ -32,7 +33,7 @@ public static class DiagnosticLog
             try
             {
                 Directory.CreateDirectory(Folder);
-                File.AppendAllText(Path.Combine(Folder, DateTime.UtcNow.ToString("yyyy-MM-dd") + ".log"), line + Environment.NewLine);
+                File.AppendAllText(Path.Combine(Folder, now.ToString("yyyy-MM-dd") + ".log"), line + Environment.NewLine);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }

@@ -11,7 +11,7 @@ public static class IncrementalScan
     {
         // Reparse points are skipped so links and junctions cannot loop the recursion or scan a
         // tree twice.
-        var options = new EnumerationOptions {RecurseSubdirectories=true,IgnoreInaccessible=true,AttributesToSkip=System.IO.FileAttributes.System|System.IO.FileAttributes.ReparsePoint};
+        var options = MediaFiles.ScanOptions;
         var music = new List<string>(); var photos = new List<string>(); var batch = new List<MediaEntry>(); var videos = 0;
         foreach (var path in Directory.EnumerateFiles(folder, "*", options))
         {

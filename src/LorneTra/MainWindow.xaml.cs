@@ -1164,7 +1164,8 @@ public partial class MainWindow : Window
             return;
         }
         photoTimer.Stop(); PhotoScroll.Visibility = Visibility.Collapsed; Video.Visibility = Visibility.Visible;
-        Analyzer.Visibility = item.Kind is "Music" or "Radio" or "Podcast" ? Visibility.Visible : Visibility.Collapsed;
+        bool audioOnly = item.Kind is "Music" or "Radio" or "Podcast";
+        Analyzer.Visibility = audioOnly ? Visibility.Visible : Visibility.Collapsed;
         bool web = Imports.IsWeb(item.Source);
         PlayerHint.Text = web
             ? "Stream · Play / Pause, Stop, Sound, Full screen and Mini player apply; the timeline works where the stream allows seeking."
@@ -1173,7 +1174,7 @@ public partial class MainWindow : Window
         var engine = fallbackVlc ?? vlc;
         using var media = web ? new Media(engine, new Uri(item.Source)) : new Media(engine, item.Source, FromType.FromPath);
         // The marker tells the next start that GPU playback was under way if the process dies.
-        if (gpuPreferred && item.Kind is not ("Photo" or "Music" or "Radio" or "Podcast")) gpuGuard.Mark();
+        if (gpuPreferred && !audioOnly) gpuGuard.Mark();
         if (!player.Play(media)) { gpuGuard.Clear(); Say("Could not play this item. Check the file, stream address, connection, or required codec."); }
     }
 

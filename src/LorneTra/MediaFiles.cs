@@ -10,6 +10,9 @@ public static class MediaFiles
     private static readonly HashSet<string> Photo = new(StringComparer.OrdinalIgnoreCase)
         { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp", ".tif", ".tiff", ".ico", ".avif", ".heic", ".heif", ".psd", ".tga", ".dds", ".jxl" };
 
+    /// <summary>What folder scans skip: system files, reparse points and inaccessible folders.</summary>
+    public static readonly EnumerationOptions ScanOptions = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint };
+
     public static string? Kind(string path)
     {
         string extension = Path.GetExtension(path);
@@ -19,14 +22,13 @@ public static class MediaFiles
     public static MediaEntry FromFile(string path) => new(Path.GetFileName(path), Path.GetFullPath(path), Kind(path) ?? "Media");
 
     /// <summary>
-    /// The media files of a folder and its subfolders in path order, skipping what IncrementalScan
-    /// skips, and at most 25,000, the queue's limit.
+    /// The media files of a folder and its subfolders in path order, and at most 25,000, the
+    /// queue's limit.
     /// </summary>
     public static List<MediaEntry> Scan(string folder, CancellationToken token)
     {
-        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint };
         var paths = new List<string>();
-        foreach (var path in Directory.EnumerateFiles(folder, "*", options))
+        foreach (var path in Directory.EnumerateFiles(folder, "*", ScanOptions))
         {
             token.ThrowIfCancellationRequested();
             if (Kind(path) != null) paths.Add(path);
