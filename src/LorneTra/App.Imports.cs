@@ -107,8 +107,9 @@ public static partial class Imports
             {
                 // Absolute non-file URIs are skipped. Relative lines resolve against the playlist
                 // file's own folder.
+                // A line written as a file: address takes its local path.
                 if (Uri.TryCreate(line, UriKind.Absolute, out var uri) && !uri.IsFile) continue;
-                try { source = Path.GetFullPath(line, Path.GetDirectoryName(Path.GetFullPath(origin))!); } catch { continue; }
+                try { source = Path.GetFullPath(uri is { IsFile: true } && line.StartsWith("file:", StringComparison.OrdinalIgnoreCase) ? uri.LocalPath : line, Path.GetDirectoryName(Path.GetFullPath(origin))!); } catch { continue; }
             }
             entries.Add(new(string.IsNullOrEmpty(title) ? IsWeb(source) ? $"Stream {entries.Count + 1}" : Path.GetFileName(source) : title, source, IsWeb(source) ? "Live TV" : MediaFiles.Kind(source) ?? "Media", group, tvg));
             // EXTINF attributes apply only to the next media line, so they are cleared after each

@@ -32,7 +32,8 @@ public static class Appearance
         Color accent = (Color)ColorConverter.ConvertFromString("#" + Palettes.GetValueOrDefault(state.Palette, Palettes["Aurora"]))!;
         // Scales each channel toward black; factor .25 on a channel of 0xFF gives 63. Factors stay
         // at or below 1, so the byte cast never overflows.
-        Color Shade(double factor) => Color.FromRgb((byte)(accent.R * factor), (byte)(accent.G * factor), (byte)(accent.B * factor));
+        Color palette = accent;
+        Color Shade(double factor) => Color.FromRgb((byte)(palette.R * factor), (byte)(palette.G * factor), (byte)(palette.B * factor));
         if (ValidColor(state.CustomAccent)) accent = (Color)ColorConverter.ConvertFromString(state.CustomAccent)!;
         // Stops are offsets along the top-left to bottom-right diagonal. Pairs of stops one or two
         // hundredths apart, such as .48 and .51, make the hard highlight bands. Unknown materials,

@@ -552,9 +552,10 @@ public partial class MainWindow : Window
         Video.MediaPlayer = null; player.Stop(); player.Dispose(); audioAnalysis?.Dispose();
         fallbackVlc = fallback; fallbackVlc.Log += playbackDiagnostics.OnLog;
         player = replacement; Video.MediaPlayer = player;
-        // Events and the equalizer were attached to the old player, so both are applied again to
-        // the new one.
-        WirePlaybackEvents(player); ApplyEqualizer();
+        // Events, the equalizer, the volume and the speed were set on the old player, so all are
+        // applied again to the new one.
+        WirePlaybackEvents(player); ApplyEqualizer(); player.Volume = state.Volume;
+        if (Speed.SelectedItem is double rate) player.SetRate((float)rate);
         audioAnalysis = null;
         Analyzer.Source = null;
         try
@@ -1163,7 +1164,7 @@ public partial class MainWindow : Window
             }
             return;
         }
-        photoTimer.Stop(); PhotoScroll.Visibility = Visibility.Collapsed; Video.Visibility = Visibility.Visible;
+        photoTimer.Stop(); slideTimer.Stop(); SlideButton.Content = "Start slideshow"; PhotoScroll.Visibility = Visibility.Collapsed; Video.Visibility = Visibility.Visible;
         bool audioOnly = item.Kind is "Music" or "Radio" or "Podcast";
         Analyzer.Visibility = audioOnly ? Visibility.Visible : Visibility.Collapsed;
         bool web = Imports.IsWeb(item.Source);

@@ -208,7 +208,7 @@ public static class VideoThumbnails
             {
                 // The server quits after 45 seconds without a request. The client then sees an
                 // exited process or a null answer, and starts a new one.
-                line = Console.In.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(45)).GetAwaiter().GetResult();
+                line = Task.Run(Console.In.ReadLine).WaitAsync(TimeSpan.FromSeconds(45)).GetAwaiter().GetResult();
             }
             catch (TimeoutException)
             {

@@ -12,11 +12,12 @@ public sealed class ImportTests : IDisposable
     public async Task LocalPlaylistImports()
     {
         string file = Path.Combine(folder, "list.m3u");
-        File.WriteAllText(file, "#EXTM3U\n#EXTINF:-1 tvg-id=\"news.uk\" group-title=\"A,B\",World News\nhttps://tv.example/news.m3u8\nclips/local.mp4\n");
+        File.WriteAllText(file, "#EXTM3U\n#EXTINF:-1 tvg-id=\"news.uk\" group-title=\"A,B\",World News\nhttps://tv.example/news.m3u8\nclips/local.mp4\n" + new Uri(Path.Combine(folder, "media", "song.mp3")).AbsoluteUri + "\n");
         var entries = Imports.Playlist(await Imports.Read(file, CancellationToken.None), file);
-        Assert.Equal(2, entries.Count);
+        Assert.Equal(3, entries.Count);
         Assert.Equal(new MediaEntry("World News", "https://tv.example/news.m3u8", "Live TV", "A,B", "news.uk"), entries[0]);
         Assert.Equal(new MediaEntry("local.mp4", Path.Combine(folder, "clips", "local.mp4"), "Video", "", ""), entries[1]);
+        Assert.Equal(Path.Combine(folder, "media", "song.mp3"), entries[2].Source);
     }
 
     [Fact]
