@@ -346,7 +346,7 @@ public static class ScenicEffects
                     var a = band * Math.PI / 7;
                     // Multiplying by s / w and s / h cancels the per-axis scaling in P, so the
                     // flare arcs stay circular around the sun whatever the aspect ratio.
-                    Path(Brushes.Orange, 1.2, q => P(0.5 + Math.Cos(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + band))) * s / w, 0.65 + Math.Sin(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * 0.13) * s / h));
+                    Path(Brushes.Orange, 1.2, q => P(0.5 + Math.Cos(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + band))) * s / w, 0.65 + Math.Sin(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + band))) * s / h));
                 }
                 break;
             case "Fireworks":

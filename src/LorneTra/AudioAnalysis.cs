@@ -85,6 +85,7 @@ public sealed class AudioAnalysis : IDisposable
                     if (disposed) return;
                     lock (gate)
                     {
+                        if (disposed) return;
                         buffer.AddSamples(bytes, 0, bytes.Length);
                         // Play is called on every block, so a stopped or newly swapped device
                         // resumes as soon as audio arrives.
@@ -166,8 +167,13 @@ public sealed class AudioAnalysis : IDisposable
     public void BeginShutdown() => disposed = true;
     public void Dispose()
     {
-        disposed = true;
-        output.Stop();
-        output.Dispose();
+        // Under the gate, so the device is never torn down while SelectDevice swaps it or the
+        // callback plays it, and a freshly swapped device is the one disposed.
+        lock (gate)
+        {
+            disposed = true;
+            output.Stop();
+            output.Dispose();
+        }
     }
 }

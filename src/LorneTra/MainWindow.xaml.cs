@@ -592,6 +592,8 @@ public partial class MainWindow : Window
         int next = PlaybackQueue.NextIndex(playback, playingLibrary ? libraryIndex : queueIndex, 1, false, state.Repeat);
         if (next < 0 || playback[next].Kind != "Photo" || Imports.IsWeb(playback[next].Source)) return;
         string file = playback[next].Source;
+        // The previous prefetch is cancelled and released, so only the next photo's decode runs.
+        prefetch?.Cancel(); prefetch?.Dispose();
         var source = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         // The source is stored so closing the window can cancel it.
         prefetch = source; var token = source.Token;
@@ -1144,7 +1146,7 @@ public partial class MainWindow : Window
             player.Stop(); photoTimer.Stop();
             PhotoScroll.Visibility = Visibility.Visible; Video.Visibility = Visibility.Collapsed;
             PlayerHint.Text = "Photo · Previous and Next, Rotate, Zoom in, Fit and the slideshow apply.";
-            imageOpen?.Cancel(); var open = imageOpen = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+            imageOpen?.Cancel(); imageOpen?.Dispose(); var open = imageOpen = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
             try
             {
                 var sequence = await ImageDecoder.Load(item.Source, open.Token);

@@ -96,8 +96,10 @@ public static class VideoThumbnails
             var cached = CachePath(path);
             Directory.CreateDirectory(Folder);
             // This is checked again under the gate because an earlier holder may have just written
-            // this image.
-            if (File.Exists(cached)) return ReadCached(cached);
+            // this image. An image that still cannot be decoded is deleted and rendered again.
+            if (File.Exists(cached))
+                try { return ReadCached(cached); }
+                catch (Exception ex) when (ex is NotSupportedException or FormatException) { File.Delete(cached); }
             // A failed file is skipped for 5 minutes after its failure, so a bad video is not
             // rendered again on every request.
             if (Failed.TryGetValue(cached, out var until) && until > DateTime.UtcNow) return null;
