@@ -27,7 +27,7 @@ public static class CommunityCatalog
             if (existing.Contains(item.Source)) continue;
             // The library is capped at 100000 entries; stopping here leaves the version unchanged
             // so a later call can retry.
-            if (state.Library.Count >= 100000) return added;
+            if (state.Library.Count >= UserState.LibraryLimit) return added;
             existing.Add(item.Source);
             state.Library.Add(item);
             added++;

@@ -19,12 +19,12 @@ public static class IncrementalScan
             var kind = MediaFiles.Kind(path);
             // The video counter keeps rising past the cap so the remaining capacity later reflects
             // every video found. Only the first 100 000 are probed.
-            if (kind == "Video") { if(videos++<100000)await probe(path); continue; }
-            if (kind == "Music" && music.Count < 100000) music.Add(path); else if (kind == "Photo" && photos.Count < 100000) photos.Add(path);
+            if (kind == "Video") { if(videos++<UserState.LibraryLimit)await probe(path); continue; }
+            if (kind == "Music" && music.Count < UserState.LibraryLimit) music.Add(path); else if (kind == "Photo" && photos.Count < UserState.LibraryLimit) photos.Add(path);
         }
         // Remaining capacity after all videos — never negative, so a folder of
         // 100 000+ videos collects no music or photo files on top.
-        foreach (var path in music.Concat(photos).Take(Math.Max(0, 100000 - videos))) await probe(path);
+        foreach (var path in music.Concat(photos).Take(Math.Max(0, UserState.LibraryLimit - videos))) await probe(path);
         // Flush the last partial batch. Fewer than 128 changes would otherwise never be reported.
         if (batch.Count > 0) await accept(batch.ToArray()).ConfigureAwait(false);
         // Files whose size and modified time match the known values are skipped. Batches are

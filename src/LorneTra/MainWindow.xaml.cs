@@ -409,7 +409,7 @@ public partial class MainWindow : Window
                     try { await ScanFolderIncrementally(folders[i], scan.Token); if (closed || closing) return; DiagnosticLog.Write("scan.complete", detail: $"library={state.Library.Count}"); }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { unavailable++; DiagnosticLog.Write("scan.failed", exception: ex); }
                 }
-                status.Text = $"Scan complete: {state.Library.Count - before:N0} new items; {unavailable} folders unavailable. Videos are imported first. Library capacity: {100000:N0}; existing media was preserved.";
+                status.Text = $"Scan complete: {state.Library.Count - before:N0} new items; {unavailable} folders unavailable. Videos are imported first. Library capacity: {UserState.LibraryLimit:N0}; existing media was preserved.";
             }
             catch (OperationCanceledException) { status.Text = "Scan cancelled. Completed batches are kept."; DiagnosticLog.Write("scan.cancelled"); }
             finally { scan.Dispose(); scan = null; foreach (var button in new[] { add, remove, selected, all }) button.IsEnabled = true; cancel.IsEnabled = false; }
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
                     // A changed file keeps its library entry but takes the new size and date; its
                     // duration is cleared so a later details scan reads it again.
                     if (existing.TryGetValue(item.Source, out var current)) { current.SizeBytes = item.SizeBytes; current.ModifiedUtc = item.ModifiedUtc; current.DurationMs = null; }
-                    else if (state.Library.Count < 100000) { state.Library.Add(item); existing[item.Source] = item; }
+                    else if (state.Library.Count < UserState.LibraryLimit) { state.Library.Add(item); existing[item.Source] = item; }
                 }
                 expectedCount = state.Library.Count;
                 // First batches appear promptly; refreshes after 250 ms keep scrolling and search smooth.
@@ -1065,7 +1065,7 @@ public partial class MainWindow : Window
         foreach (var item in entries)
         {
             // Adding stops at 100,000 items with a message; the remaining entries are dropped.
-            if (state.Library.Count >= 100000) { Say($"Library limit of {100000:N0} items reached."); break; }
+            if (state.Library.Count >= UserState.LibraryLimit) { Say($"Library limit of {UserState.LibraryLimit:N0} items reached."); break; }
             if (known.Add(item.Source)) state.Library.Add(item);
         }
         Refresh(); ScheduleSave();

@@ -135,7 +135,7 @@ public static class StarterCatalog
                 // The library is capped at 100000 entries. Hitting the cap returns early without
                 // raising StarterCatalogVersion, so the remaining stations are offered again on
                 // the next call.
-                if (state.Library.Count >= 100000) return added;
+                if (state.Library.Count >= UserState.LibraryLimit) return added;
                 // Recording the URL here keeps duplicate sources within Stations itself from being
                 // added twice.
                 urls.Add(station.Media.Source);
