@@ -88,9 +88,8 @@ public static class ScenicEffects
                 }
                 break;
             case "Aurora":
-                for (int n = 0; n < 28; n++)
+                for (int band = 0; band < 28; band++)
                 {
-                    var band = n;
                     dc.PushOpacity(0.15);
                     Path(band % 2 == 0 ? Brushes.SpringGreen : Brushes.MediumPurple, 3, q => P(q, 0.42 + Math.Sin(q * 7 + t * 0.3) * 0.16 + Math.Sin(q * 18 + t) * 0.05 + band * 0.007));
                     dc.Pop();
@@ -122,19 +121,17 @@ public static class ScenicEffects
             case "Fireflies":
                 for (int i = 0; i < 22; i++)
                 {
-                    var band = i;
                     // Cubing |sin| keeps each firefly dim for most of its cycle, with short bright
                     // flashes.
-                    dc.PushOpacity(Math.Pow(Math.Abs(Math.Sin(t * 0.8 + band)), 3));
-                    D(Brushes.YellowGreen, Wrap(Noise(band, 1) + Math.Sin(t * 0.5 + band) * 0.05), Wrap(Noise(band, 2) + Math.Cos(t * 0.7 + band) * 0.08), 2);
+                    dc.PushOpacity(Math.Pow(Math.Abs(Math.Sin(t * 0.8 + i)), 3));
+                    D(Brushes.YellowGreen, Wrap(Noise(i, 1) + Math.Sin(t * 0.5 + i) * 0.05), Wrap(Noise(i, 2) + Math.Cos(t * 0.7 + i) * 0.08), 2);
                     dc.Pop();
                 }
                 break;
             case "Snowfall":
                 for (int i = 0; i < 45; i++)
                 {
-                    var band = i;
-                    D(Brushes.White, Wrap(Noise(band, 1) + Math.Sin(t * 0.5 + band) * 0.03), Wrap(Noise(band, 2) + t * (0.04 + band % 3 * 0.02)), 0.6 + band % 3 * 0.5);
+                    D(Brushes.White, Wrap(Noise(i, 1) + Math.Sin(t * 0.5 + i) * 0.03), Wrap(Noise(i, 2) + t * (0.04 + i % 3 * 0.02)), 0.6 + i % 3 * 0.5);
                 }
                 break;
             case "Bubbles":
@@ -149,47 +146,41 @@ public static class ScenicEffects
             case "Ember sparks":
                 for (int i = 0; i < 35; i++)
                 {
-                    var band = i;
-                    var yy = Wrap(Noise(band, 2) - t * 0.15);
+                    var y = Wrap(Noise(i, 2) - t * 0.15);
                     // Opacity equals the height fraction, so an ember fades as it rises and
                     // vanishes at the top before wrapping back to the bottom.
-                    dc.PushOpacity(yy);
-                    L(band % 3 == 0 ? Brushes.Gold : Brushes.OrangeRed, Wrap(Noise(band, 1) + Math.Sin(t + band) * 0.025), yy, Wrap(Noise(band, 1) + Math.Sin(t + band) * 0.025), yy + 0.035, 1.5);
+                    dc.PushOpacity(y);
+                    L(i % 3 == 0 ? Brushes.Gold : Brushes.OrangeRed, Wrap(Noise(i, 1) + Math.Sin(t + i) * 0.025), y, Wrap(Noise(i, 1) + Math.Sin(t + i) * 0.025), y + 0.035, 1.5);
                     dc.Pop();
                 }
                 break;
             case "Lava flow":
                 for (int i = 0; i < 8; i++)
                 {
-                    var band = i;
                     var br = new RadialGradientBrush(Colors.OrangeRed, Color.FromArgb(15, 120, 0, 0));
-                    dc.DrawEllipse(br, null, P(0.15 + band * 0.1 + Math.Sin(t * 0.2 + band) * 0.06, 0.5 + Math.Sin(t * 0.35 + band * 2) * 0.4), w * 0.09, h * (0.16 + Math.Sin(t * 0.4 + band) * 0.04));
+                    dc.DrawEllipse(br, null, P(0.15 + i * 0.1 + Math.Sin(t * 0.2 + i) * 0.06, 0.5 + Math.Sin(t * 0.35 + i * 2) * 0.4), w * 0.09, h * (0.16 + Math.Sin(t * 0.4 + i) * 0.04));
                 }
                 break;
             case "Ocean drift":
                 for (int row = 0; row < 11; row++)
                 {
-                    var band = row;
-                    Path(band % 3 == 0 ? Brushes.LightCyan : Brushes.DodgerBlue, 1, q => P(q, row / 10.0 + Math.Sin(q * 22 - t * 1.4 + band) * 0.025 + Math.Cos(q * 11 + t + band) * 0.015));
+                    Path(row % 3 == 0 ? Brushes.LightCyan : Brushes.DodgerBlue, 1, q => P(q, row / 10.0 + Math.Sin(q * 22 - t * 1.4 + row) * 0.025 + Math.Cos(q * 11 + t + row) * 0.015));
                 }
                 break;
             case "Neon lasers":
                 for (int i = 0; i < 6; i++)
                 {
-                    var band = i;
-                    double xx = t * 0.5 + band;
-                    // band runs 0 to 5, matching the six Rainbow entries, so no modulo is needed.
-                    L(Rainbow[band], 0.5, 1.0, 0.5 + Math.Sin(xx) * 0.65, 0.0, 2.0);
+                    // i runs 0 to 5, matching the six Rainbow entries, so no modulo is needed.
+                    L(Rainbow[i], 0.5, 1.0, 0.5 + Math.Sin(t * 0.5 + i) * 0.65, 0.0, 2.0);
                 }
                 break;
             case "Rainbow warp":
                 for (int i = 0; i < 14; i++)
                 {
-                    var band = i;
-                    var add = Wrap(band / 14.0 + t * 0.18);
+                    var phase = Wrap(i / 14.0 + t * 0.18);
                     // Squaring the wrapped phase makes the rings accelerate outward. For example,
                     // phase 0.5 gives radii of 0.25·w and 0.25·h, while phase 0.9 gives 0.81·w.
-                    dc.DrawEllipse(null, new Pen(Rainbow[band % 6], 2), P(0.5, 0.5), w * add * add, h * add * add);
+                    dc.DrawEllipse(null, new Pen(Rainbow[i % 6], 2), P(0.5, 0.5), w * phase * phase, h * phase * phase);
                 }
                 break;
             case "Electric storm":
@@ -197,9 +188,8 @@ public static class ScenicEffects
                 // lasts about 1.43 time units and the flash about 0.36.
                 if (Wrap(t * 0.7) < 0.25)
                 {
-                    for (int i = 0; i < 3; i++)
+                    for (int bolt = 0; bolt < 3; bolt++)
                     {
-                        var bolt = i;
                         // Math.Floor(t * 7) makes the zigzag jump to a new shape seven times per
                         // time unit instead of sliding smoothly.
                         Path(Brushes.AliceBlue, 1.5, q => P(0.2 + bolt * 0.3 + Math.Sin(q * 55 + Math.Floor(t * 7)) * 0.035, q), 24);
@@ -209,20 +199,18 @@ public static class ScenicEffects
             case "Plasma waves":
                 for (int i = 0; i < 9; i++)
                 {
-                    var band = i;
-                    Path(Rainbow[band % 6], 2, q => P(q, 0.5 + Math.Sin(q * 10 + t * 1.5 + band * 0.4) * Math.Cos(q * 4 - t) * 0.36), 40);
+                    Path(Rainbow[i % 6], 2, q => P(q, 0.5 + Math.Sin(q * 10 + t * 1.5 + i * 0.4) * Math.Cos(q * 4 - t) * 0.36), 40);
                 }
                 break;
             case "Deep galaxy":
                 for (int i = 0; i < 140; i++)
                 {
-                    var band = i;
-                    var ang = band * 0.4 + t * 0.06;
+                    var ang = i * 0.4 + t * 0.06;
                     // The square root spreads the 140 stars evenly by area across the disc rather
                     // than bunching them at the centre. The y radius is squashed by 0.45 to tilt
                     // the galaxy.
-                    var rr = Math.Sqrt(band / 140.0) * 0.46;
-                    D(band % 4 == 0 ? Brushes.Gold : Brushes.LightSteelBlue, 0.5 + Math.Cos(ang) * rr, 0.5 + Math.Sin(ang) * rr * 0.45, 0.5 + band % 3 * 0.35);
+                    var radius = Math.Sqrt(i / 140.0) * 0.46;
+                    D(i % 4 == 0 ? Brushes.Gold : Brushes.LightSteelBlue, 0.5 + Math.Cos(ang) * radius, 0.5 + Math.Sin(ang) * radius * 0.45, 0.5 + i % 3 * 0.35);
                 }
                 break;
             case "Cyber grid":
@@ -230,19 +218,17 @@ public static class ScenicEffects
                     L(Brushes.DeepPink, 0.5, 0.35, 0.5 + i * 0.15, 1.0, 1.0);
                 for (int i = 0; i < 12; i++)
                 {
-                    var band = i;
                     // Squaring the phase packs the horizontal lines near the horizon at 0.35 and
                     // spaces them out toward the bottom edge, giving a sense of perspective.
-                    var zz = Wrap(band / 12.0 + t * 0.12);
-                    L(Brushes.DeepSkyBlue, 0.0, 0.35 + zz * zz * 0.65, 1.0, 0.35 + zz * zz * 0.65);
+                    var depth = Wrap(i / 12.0 + t * 0.12);
+                    L(Brushes.DeepSkyBlue, 0.0, 0.35 + depth * depth * 0.65, 1.0, 0.35 + depth * depth * 0.65);
                 }
                 break;
             case "Prism shards":
                 for (int i = 0; i < 14; i++)
                 {
-                    var band = i;
-                    var x = Wrap(Noise(band, 1));
-                    var y = Wrap(Noise(band, 2));
+                    var x = Wrap(Noise(i, 1));
+                    var y = Wrap(Noise(i, 2));
                     var g = new StreamGeometry();
                     using (var ctx = g.Open())
                     {
@@ -250,60 +236,55 @@ public static class ScenicEffects
                         ctx.LineTo(P(x + 0.1, y + 0.24), true, false);
                         ctx.LineTo(P(x - 0.08, y + 0.17), true, false);
                     }
-                    dc.PushOpacity(0.35 + 0.25 * Math.Sin(t + band));
-                    dc.DrawGeometry(Rainbow[band % 6], new Pen(Brushes.White, 0.5), g);
+                    dc.PushOpacity(0.35 + 0.25 * Math.Sin(t + i));
+                    dc.DrawGeometry(Rainbow[i % 6], new Pen(Brushes.White, 0.5), g);
                     dc.Pop();
                 }
                 break;
             case "Confetti":
                 for (int i = 0; i < 40; i++)
                 {
-                    var band = i;
-                    var pp = P(Wrap(Noise(band, 1)), Wrap(Noise(band, 2) + t * 0.1));
+                    var pp = P(Wrap(Noise(i, 1)), Wrap(Noise(i, 2) + t * 0.1));
                     // Each piece spins about its own top-left corner, pp. The matching Pop follows
                     // the rectangle.
-                    dc.PushTransform(new RotateTransform(t * 80.0 + band * 33, pp.X, pp.Y));
-                    dc.DrawRectangle(Rainbow[band % 6], null, new Rect(pp.X, pp.Y, 2 + band % 3, 5));
+                    dc.PushTransform(new RotateTransform(t * 80.0 + i * 33, pp.X, pp.Y));
+                    dc.DrawRectangle(Rainbow[i % 6], null, new Rect(pp.X, pp.Y, 2 + i % 3, 5));
                     dc.Pop();
                 }
                 break;
             case "Candy swirl":
                 for (int arm = 0; arm < 6; arm++)
                 {
-                    var armIndex = arm;
                     // The stroke is at least 2 wide and otherwise grows as 5.5% of the shorter
                     // side.
-                    Path(armIndex % 2 == 0 ? Brushes.HotPink : Brushes.White, Math.Max(2, s * 0.055), q => P(0.5 + Math.Cos(q * 10 + t + armIndex * Math.PI / 3) * q * 0.7, 0.5 + Math.Sin(q * 10 + t + armIndex * Math.PI / 3) * q * 0.7));
+                    Path(arm % 2 == 0 ? Brushes.HotPink : Brushes.White, Math.Max(2, s * 0.055), q => P(0.5 + Math.Cos(q * 10 + t + arm * Math.PI / 3) * q * 0.7, 0.5 + Math.Sin(q * 10 + t + arm * Math.PI / 3) * q * 0.7));
                 }
                 break;
             case "Golden dust":
                 for (int i = 0; i < 50; i++)
                 {
-                    var band = i;
-                    var xx = Wrap(Noise(band, 1) + t * 0.018);
-                    var yy = Wrap(Noise(band, 2) - t * 0.025);
-                    D(Brushes.Gold, xx, yy, 0.4 + band % 4 * 0.45);
-                    if (band % 9 == 0)
+                    var x = Wrap(Noise(i, 1) + t * 0.018);
+                    var y = Wrap(Noise(i, 2) - t * 0.025);
+                    D(Brushes.Gold, x, y, 0.4 + i % 4 * 0.45);
+                    if (i % 9 == 0)
                     {
-                        L(Brushes.LemonChiffon, xx - 0.007, yy, xx + 0.007, yy);
-                        L(Brushes.LemonChiffon, xx, yy - 0.025, xx, yy + 0.025);
+                        L(Brushes.LemonChiffon, x - 0.007, y, x + 0.007, y);
+                        L(Brushes.LemonChiffon, x, y - 0.025, x, y + 0.025);
                     }
                 }
                 break;
             case "Toxic mist":
                 for (int i = 0; i < 7; i++)
                 {
-                    var band = i;
                     var br = new RadialGradientBrush(Color.FromArgb(65, 145, 255, 20), Colors.Transparent);
-                    dc.DrawEllipse(br, null, P(Wrap(band * 0.23 + t * 0.025), 0.75 + Math.Sin(t * 0.2 + band) * 0.17), w * 0.45, h * 0.35);
+                    dc.DrawEllipse(br, null, P(Wrap(i * 0.23 + t * 0.025), 0.75 + Math.Sin(t * 0.2 + i) * 0.17), w * 0.45, h * 0.35);
                 }
                 break;
             case "Ice crystals":
                 for (int i = 0; i < 12; i++)
                 {
-                    var band = i;
-                    var cx = Wrap(Noise(band, 1));
-                    var cy = Wrap(Noise(band, 2) + t * 0.02);
+                    var cx = Wrap(Noise(i, 1));
+                    var cy = Wrap(Noise(i, 2) + t * 0.02);
                     for (int arm = 0; arm < 6; arm++)
                     {
                         var a = arm * Math.PI / 3 + t * 0.1;
@@ -317,23 +298,21 @@ public static class ScenicEffects
             case "Comet trails":
                 for (int i = 0; i < 4; i++)
                 {
-                    var n = i;
-                    // n runs 0 to 3, so only the first four Rainbow colours are used. The tail
+                    // i runs 0 to 3, so only the first four Rainbow colours are used. The tail
                     // trails 0.2 of the width behind the white head drawn next.
-                    Path(Rainbow[n], 1.3, q => P(Wrap(t * 0.1 + n * 0.27) - q * 0.2, 0.5 + Math.Sin(t + n + q) * 0.32), 40);
-                    D(Brushes.White, Wrap(t * 0.1 + n * 0.27), 0.5 + Math.Sin(t + n) * 0.32, 2.5);
+                    Path(Rainbow[i], 1.3, q => P(Wrap(t * 0.1 + i * 0.27) - q * 0.2, 0.5 + Math.Sin(t + i + q) * 0.32), 40);
+                    D(Brushes.White, Wrap(t * 0.1 + i * 0.27), 0.5 + Math.Sin(t + i) * 0.32, 2.5);
                 }
                 break;
             case "Digital circuit":
                 for (int i = 0; i < 12; i++)
                 {
-                    var band = i;
-                    var yy = (band + 0.5) / 12.0;
-                    var xx = Wrap(Noise(band, 1));
-                    L(Brushes.Teal, 0.0, yy, xx, yy);
-                    L(Brushes.Teal, xx, yy, xx, yy + 0.1);
-                    L(Brushes.Teal, xx, yy + 0.1, 1.0, yy + 0.1);
-                    D(Brushes.Cyan, Wrap(t * 0.13 + band * 0.17), yy, 1.5);
+                    var y = (i + 0.5) / 12.0;
+                    var x = Wrap(Noise(i, 1));
+                    L(Brushes.Teal, 0.0, y, x, y);
+                    L(Brushes.Teal, x, y, x, y + 0.1);
+                    L(Brushes.Teal, x, y + 0.1, 1.0, y + 0.1);
+                    D(Brushes.Cyan, Wrap(t * 0.13 + i * 0.17), y, 1.5);
                 }
                 break;
             case "Solar flare":
@@ -342,28 +321,26 @@ public static class ScenicEffects
                 dc.DrawEllipse(new RadialGradientBrush(Colors.Gold, Colors.OrangeRed), null, P(0.5, 0.65), s * 0.27, s * 0.27);
                 for (int i = 0; i < 14; i++)
                 {
-                    var band = i;
-                    var a = band * Math.PI / 7;
+                    var a = i * Math.PI / 7;
                     // Multiplying by s / w and s / h cancels the per-axis scaling in P, so the
                     // flare arcs stay circular around the sun whatever the aspect ratio.
-                    Path(Brushes.Orange, 1.2, q => P(0.5 + Math.Cos(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + band))) * s / w, 0.65 + Math.Sin(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + band))) * s / h));
+                    Path(Brushes.Orange, 1.2, q => P(0.5 + Math.Cos(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + i))) * s / w, 0.65 + Math.Sin(a + q * 0.3) * (0.25 + Math.Sin(q * Math.PI) * (0.1 + 0.03 * Math.Sin(t + i))) * s / h));
                 }
                 break;
             case "Fireworks":
                 for (int burst = 0; burst < 3; burst++)
                 {
-                    var bst = burst;
                     // The three bursts are offset by a third of a cycle so they fire in turn.
-                    var age = Wrap(t * 0.35 + bst * 0.33);
+                    var age = Wrap(t * 0.35 + burst * 0.33);
                     for (int ray = 0; ray < 20; ray++)
                     {
                         // A burst fades from opaque to clear as age goes from 0 to 1. The age²
                         // term pulls the sparks downward as they age.
                         dc.PushOpacity(1.0 - age);
                         var ang = ray * Math.PI / 10;
-                        // bst runs 0 to 2, so bst * 2 picks Rainbow entries 0, 2 and 4, all within
-                        // the six entries.
-                        D(Rainbow[bst * 2], 0.2 + bst * 0.3 + Math.Cos(ang) * age * 0.2, 0.35 + Math.Sin(ang) * age * 0.4 + age * age * 0.2, 1.5);
+                        // burst runs 0 to 2, so burst * 2 picks Rainbow entries 0, 2 and 4, all
+                        // within the six entries.
+                        D(Rainbow[burst * 2], 0.2 + burst * 0.3 + Math.Cos(ang) * age * 0.2, 0.35 + Math.Sin(ang) * age * 0.4 + age * age * 0.2, 1.5);
                         dc.Pop();
                     }
                 }
@@ -371,9 +348,8 @@ public static class ScenicEffects
             case "Hyperspace":
                 for (int i = 0; i < 55; i++)
                 {
-                    var band = i;
-                    var ang = band * 2.4;
-                    var k = Wrap(Noise(band, 1) + t * 0.4);
+                    var ang = i * 2.4;
+                    var k = Wrap(Noise(i, 1) + t * 0.4);
                     // Squaring k makes the streaks speed up as they move away from the centre.
                     // Their length, 0.08 × k, grows with them.
                     var d = k * k;
@@ -383,16 +359,14 @@ public static class ScenicEffects
             case "Jellyfish glow":
                 for (int i = 0; i < 4; i++)
                 {
-                    var j = i;
-                    var x = 0.15 + j * 0.23;
-                    var y = 0.35 + Math.Sin(t * 0.5 + j) * 0.15;
+                    var x = 0.15 + i * 0.23;
+                    var y = 0.35 + Math.Sin(t * 0.5 + i) * 0.15;
                     dc.DrawEllipse(new RadialGradientBrush(Color.FromArgb(180, 185, 110, 255), Colors.Transparent), null, P(x, y), w * 0.06, h * 0.12);
                     for (int tentacle = 0; tentacle < 4; tentacle++)
                     {
-                        var tIndex = tentacle;
                         // The tentacle sway scales with q, so each tentacle stays pinned at the
                         // bell (q = 0) and swings most at its tip.
-                        Path(Brushes.MediumPurple, 0.8, q => P(x + (tIndex - 1.5) * 0.012 + Math.Sin(q * 8 + t * 2 + j) * q * 0.025, y + q * 0.35), 40);
+                        Path(Brushes.MediumPurple, 0.8, q => P(x + (tentacle - 1.5) * 0.012 + Math.Sin(q * 8 + t * 2 + i) * q * 0.025, y + q * 0.35), 40);
                     }
                 }
                 break;
