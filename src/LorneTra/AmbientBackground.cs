@@ -26,7 +26,7 @@ public sealed class AmbientBackground : FrameworkElement
             double now = elapsed.Elapsed.TotalSeconds, delta = Math.Min(.1, now - last); last = now;
             // Time only advances while the backdrop is drawn, so paused effects resume from the
             // same frame.
-            if (!ReducedMotion && IsVisible && SystemParameters.ClientAreaAnimation && Mode != "None") { time += delta * ((double)(TryFindResource("BackgroundSpeed") is double s ? s : 1)); InvalidateVisual(); }
+            if (!ReducedMotion && IsVisible && SystemParameters.ClientAreaAnimation && Mode != "None") { time += delta * (TryFindResource("BackgroundSpeed") is double s ? s : 1); InvalidateVisual(); }
         };
         // A reopened window keeps the selected Effect but starts motion without waiting for another setting change.
         Loaded += (_, _) => { last = elapsed.Elapsed.TotalSeconds; timer.Start(); };

@@ -53,8 +53,8 @@ public sealed class AudioVisualizer : FrameworkElement
         // Each frame moves the needle this fraction of the way toward the target. The default is
         // .16 per 40 ms tick, limited to .04 to .8.
         double speed = Math.Clamp(.16 * MotionSpeed, .04, .8);
-        l += (Math.Clamp(data.Item1 * Sensitivity, 0, 1) - l) * speed;
-        r += (Math.Clamp(data.Item2 * Sensitivity, 0, 1) - r) * speed;
+        l += (Math.Clamp(data.Left * Sensitivity, 0, 1) - l) * speed;
+        r += (Math.Clamp(data.Right * Sensitivity, 0, 1) - r) * speed;
         // The analyzers publish several snapshots between repaints, so peak hold also needs a timed decay.
         peak = Math.Max(Math.Max(l, r), peak - (PeakHold ? .004 : .05));
         Brush accent = TryFindResource("Accent") as Brush ?? Brushes.Cyan;
@@ -92,13 +92,13 @@ public sealed class AudioVisualizer : FrameworkElement
         }
         else if (Mode == "LED stereo")
         {
-            for (int eq = 0; eq < (Stereo ? 2 : 1); eq++) for (int i = 0; i < 30; i++)
+            for (int side = 0; side < (Stereo ? 2 : 1); side++) for (int i = 0; i < 30; i++)
             {
-                double value = Stereo ? eq == 0 ? l : r : (l + r) / 2;
+                double value = Stereo ? side == 0 ? l : r : (l + r) / 2;
                 dc.PushOpacity(value > i / 30d ? 1 : .12);
                 // Segments 0 to 19 use the accent colour, 20 to 24 are gold, and 25 to 29 are
                 // orange-red.
-                dc.DrawRectangle(i <= 24 ? i > 19 ? Brushes.Gold : accent : Brushes.OrangeRed, null, new Rect(w * .08 + i * w * .028, h * (.3 + eq * .25), w * .02, h * .12));
+                dc.DrawRectangle(i <= 24 ? i > 19 ? Brushes.Gold : accent : Brushes.OrangeRed, null, new Rect(w * .08 + i * w * .028, h * (.3 + side * .25), w * .02, h * .12));
                 dc.Pop();
             }
         }
@@ -120,7 +120,7 @@ public sealed class AudioVisualizer : FrameworkElement
                 {
                     // Every fourth of the 1024 samples gives 256 points across the full width.
                     // Samples beyond ±1/Sensitivity are clipped.
-                    Point point = new(i * w / 255, h * .5 + data.Item3[i * 4] * Sensitivity * h * .4);
+                    Point point = new(i * w / 255, h * .5 + data.Wave[i * 4] * Sensitivity * h * .4);
                     if (i == 0) context.BeginFigure(point, false, false); else context.LineTo(point, true, false);
                 }
             }
@@ -135,7 +135,7 @@ public sealed class AudioVisualizer : FrameworkElement
         {
             for (int i = 0; i < 32; i++)
             {
-                double magnitude = Math.Clamp(data.Item4[i] * Sensitivity, 0, 1), x = w * (i + .5) / 32;
+                double magnitude = Math.Clamp(data.Spectrum[i] * Sensitivity, 0, 1), x = w * (i + .5) / 32;
                 if (Mode is "Circular spectrum" or "Star pulse")
                 {
                     // π/16 per step lays the 32 bars around a full circle.
