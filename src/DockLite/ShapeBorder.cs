@@ -177,16 +177,16 @@ public sealed class ShapeBorder : Border
         // Polygon designs end here; an empty point list falls through to the curved-corner path.
         if (points.Length > 0)
         {
-            var star = new StreamGeometry();
-            using (var ctx = star.Open())
+            var polygon = new StreamGeometry();
+            using (var ctx = polygon.Open())
             {
                 // The figure is filled and closed, so the last point joins back to the first
                 // without a repeated vertex.
                 ctx.BeginFigure(new Point(r.X + points[0].X, r.Y + points[0].Y), true, true);
                 foreach (var p in points.Skip(1)) ctx.LineTo(new Point(r.X + p.X, r.Y + p.Y), true, false);
             }
-            star.Freeze();
-            return star;
+            polygon.Freeze();
+            return polygon;
         }
         // Corner sizes are in the order top-left, top-right, bottom-right, bottom-left, matching
         // the drawing below.

@@ -224,10 +224,10 @@ public sealed class CarouselWindow : Window
         {
             // Each slot is 0.72 rad around a circle of radius 4.3 centred 4.3 behind the focus
             // plane, so slot 0 sits at the origin facing the camera.
-            double visible = (card.slot + phase) * 0.72;
+            double angle = (card.slot + phase) * 0.72;
             Transform3DGroup transform = new();
-            transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new(0, 1, 0), -visible * 180 / Math.PI)));
-            transform.Children.Add(new TranslateTransform3D(4.3 * Math.Sin(visible), 0, 4.3 * (Math.Cos(visible) - 1)));
+            transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new(0, 1, 0), -angle * 180 / Math.PI)));
+            transform.Children.Add(new TranslateTransform3D(4.3 * Math.Sin(angle), 0, 4.3 * (Math.Cos(angle) - 1)));
             card.model.Transform = transform;
         }
     }

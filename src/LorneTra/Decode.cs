@@ -205,8 +205,8 @@ public static class ImageDecoder
             // Converts the frame delay to milliseconds. For example, a delay of 10 at 100 ticks
             // per second gives 100 ms. The result is clamped to 20..10,000 ms, and 100 ms is used
             // when no tick rate is set.
-            double ticks = image.AnimationTicksPerSecond > 0 ? 1000.0 * image.AnimationDelay / image.AnimationTicksPerSecond : 100;
-            frames.Add(new(frame, TimeSpan.FromMilliseconds(Math.Clamp(ticks, 20, 10_000))));
+            double milliseconds = image.AnimationTicksPerSecond > 0 ? 1000.0 * image.AnimationDelay / image.AnimationTicksPerSecond : 100;
+            frames.Add(new(frame, TimeSpan.FromMilliseconds(Math.Clamp(milliseconds, 20, 10_000))));
         }
         return new(frames, frames.Count > 1);
         }

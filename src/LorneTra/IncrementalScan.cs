@@ -9,11 +9,10 @@ public static class IncrementalScan
 {
     public static Task Run(string folder, IReadOnlyDictionary<string, (long? Size, DateTime? Modified)> known, Func<IReadOnlyList<MediaEntry>, Task> accept, CancellationToken token) => Task.Run(async () =>
     {
+        var music = new List<string>(); var photos = new List<string>(); var batch = new List<MediaEntry>(); var videos = 0;
         // Reparse points are skipped so links and junctions cannot loop the recursion or scan a
         // tree twice.
-        var options = MediaFiles.ScanOptions;
-        var music = new List<string>(); var photos = new List<string>(); var batch = new List<MediaEntry>(); var videos = 0;
-        foreach (var path in Directory.EnumerateFiles(folder, "*", options))
+        foreach (var path in Directory.EnumerateFiles(folder, "*", MediaFiles.ScanOptions))
         {
             token.ThrowIfCancellationRequested();
             var kind = MediaFiles.Kind(path);

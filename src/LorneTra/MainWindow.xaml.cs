@@ -1193,8 +1193,7 @@ public partial class MainWindow : Window
 
     private async void PlaySelected(object sender, RoutedEventArgs e)
     {
-        object selected = LibraryList.SelectedItem;
-        if (selected is not MediaEntry item) return;
+        if (LibraryList.SelectedItem is not MediaEntry item) return;
         libraryPlayback = LibraryList.Items.Cast<MediaEntry>().ToArray();
         // The index is found by source, so a duplicate source takes its first match in the list.
         libraryIndex = Array.FindIndex(libraryPlayback, x => x.Source == item.Source);
