@@ -19,7 +19,7 @@ public sealed class AmbientBackground : FrameworkElement
     public AmbientBackground()
     {
         IsHitTestVisible = false;
-        timer.Tick += (_, _) => // Frame time is clamped so returning from Start no longer supplies a giant time jump.
+        timer.Tick += (_, _) =>
         {
             // Limiting each step to 0.1 s means a stall or a hidden period advances the animation
             // by at most one small step.

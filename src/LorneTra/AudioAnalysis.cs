@@ -94,7 +94,7 @@ public sealed class AudioAnalysis : IDisposable
                 }
                 catch (Exception error)
                 {
-                    // LibVLC can call this callback after Space 2 has disposed the analyzer during a rapid player switch.
+                    // LibVLC can call this callback after the analyzer has been disposed during a rapid player switch.
                     // Dropping that already-dead sample avoids a global unhandled exception at process exit.
                     DiagnosticLog.Write("audio.output", exception: error);
                 }
