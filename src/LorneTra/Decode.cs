@@ -200,7 +200,7 @@ public static class ImageDecoder
             if (image.Width > maximum || image.Height > maximum) image.Thumbnail(maximum, maximum);
             using var pixelData = image.GetPixels();
             byte[] bgra = pixelData.ToByteArray(PixelMapping.BGRA) ?? throw new InvalidDataException("Image pixels were unavailable.");
-            var frame = BitmapSource.Create((int)image.Width, (int)image.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, bgra, checked((int)image.Width * 4));
+            var frame = BitmapSource.Create((int)image.Width, (int)image.Height, 96, 96, PixelFormats.Bgra32, null, bgra, checked((int)image.Width * 4));
             frame.Freeze();
             // Converts the frame delay to milliseconds. For example, a delay of 10 at 100 ticks
             // per second gives 100 ms. The result is clamped to 20..10,000 ms, and 100 ms is used

@@ -61,25 +61,25 @@ public sealed class UserState
     public bool Resume { get; set; } = true;
     public bool ContinuousPlayback { get; set; } = true;
     public string VideoAccelerationMode { get; set; } = "Software decoding";
-    public System.Collections.Generic.List<MediaEntry> Library { get; set; } = new();
-    public System.Collections.Generic.List<string> LibraryFolders { get; set; } = new();
+    public List<MediaEntry> Library { get; set; } = new();
+    public List<string> LibraryFolders { get; set; } = new();
     public string LibrarySort { get; set; } = "Added order";
     public bool LibrarySortDescending { get; set; }
     /// <summary>
     /// Maximum number of library entries.
     /// </summary>
     public const int LibraryLimit = 100000;
-    public System.Collections.Generic.List<MediaEntry> Queue { get; set; } = new();
-    public System.Collections.Generic.List<string> Favorites { get; set; } = new();
+    public List<MediaEntry> Queue { get; set; } = new();
+    public List<string> Favorites { get; set; } = new();
     /// <summary>
     /// Saved playback positions, looked up by string key.
     /// </summary>
-    public System.Collections.Generic.Dictionary<string, long> Positions { get; set; } = new();
+    public Dictionary<string, long> Positions { get; set; } = new();
     public bool Shuffle { get; set; }
     public bool Repeat { get; set; }
-    public System.Collections.Generic.List<GuideEntry> Guide { get; set; } = new();
+    public List<GuideEntry> Guide { get; set; } = new();
     public string EqualizerPreset { get; set; } = "Off";
-    public System.Collections.Generic.List<FeedSubscription> Feeds { get; set; } = new();
+    public List<FeedSubscription> Feeds { get; set; } = new();
     /// <summary>
     /// These catalog version numbers are persisted with the rest of the state; zero is the default.
     /// </summary>
